@@ -620,8 +620,8 @@ namespace GarroRel
                     {
                         // There are three selection modes: wilderness tier-pool leaders draw at
                         // the boosted target tier, other non-blood-moon non-POI leaders use the
-                        // leader pool, and blood moon and POI use the full pool. POI also prefers
-                        // the highest tier.
+                        // leader pool, and blood moon and POI use the full pool. POI leaves out
+                        // NoPoi entries.
                         bool success = usePoolWildernessTier
                             ? controller.TrySelectQuestTier(
                                 poolWildernessTargetTier,
@@ -646,7 +646,7 @@ namespace GarroRel
                                 bmBossFlag,
                                 bmBossRollHit,
                                 out entityClass,
-                                preferHighestTier: spawnContext == SpawnContextCategory.Poi);
+                                forPoi: spawnContext == SpawnContextCategory.Poi);
 
                         // BloodMoon boss roll: if the configured biome has no boss entries,
                         // retry with fixed fallback biomes.
@@ -660,7 +660,7 @@ namespace GarroRel
                                 string fb = bmFallbackBiomes[fbi];
                                 if (string.Equals(fb, normalizedBiome, StringComparison.OrdinalIgnoreCase)) continue;
                                 if (controller.TrySelectEntityClass(gameStage, fb, isNightChallenge, SharedRandom,
-                                                                    bmBossFlag, bmBossRollHit, out entityClass, preferHighestTier: false)
+                                                                    bmBossFlag, bmBossRollHit, out entityClass, forPoi: false)
                                     && !string.IsNullOrWhiteSpace(entityClass))
                                 {
                                     success = true;

@@ -389,9 +389,9 @@ namespace GarroRel
                         biome,
                         isNight,
                         SharedRandom,
-                        checkGameStage: false,
-                        forceTierEnabled: false,
-                        excludeGsRestricted: true,
+                        includeBosses: false,
+                        onlyBosses: false,
+                        forFollower: true,
                         out followerClass);
 
                     // Fall back to leader's own tier if the sampled tier pool is empty.
@@ -406,9 +406,9 @@ namespace GarroRel
                             biome,
                             isNight,
                             SharedRandom,
-                            checkGameStage: false,
-                            forceTierEnabled: false,
-                            excludeGsRestricted: true,
+                            includeBosses: false,
+                            onlyBosses: false,
+                            forFollower: true,
                             out followerClass);
                     }
                 }
