@@ -1,7 +1,9 @@
 // Stand-in of the game's dedicated-server types that the mod calls; not the game itself.
 // Only what src/ calls or looks up by name, each member written the plainest way that lets the mod run.
+// Methods the mod patches with Harmony are kept from inlining, so a patch fires from every caller.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public struct Vector3i
@@ -194,6 +196,7 @@ public class EntityAlive : Entity
         return _strength;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void Kill(DamageSource _damageSource)
     {
         Health = 0;
@@ -269,6 +272,7 @@ public class SleeperVolume
     public Vector3 spawnPosition;
 
     // Spawns one sleeper of the volume's group each update until none is left.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateSpawn(World _world)
     {
         if (SleeperClasses.Count == 0)
@@ -318,6 +322,7 @@ public static class EntityGroups
         entries.Add(new KeyValuePair<string, float>(_className, _prob));
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static int GetRandomFromGroup(string _sEntityGroupName, ref int lastClassId, object _random = null)
     {
         if (_sEntityGroupName == null || !list.TryGetValue(_sEntityGroupName, out var entries) || entries.Count == 0)
@@ -340,6 +345,7 @@ public static class EntityFactory
 {
     private static int nextEntityId = 1000;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static Entity CreateEntity(int _entityClass, Vector3 _pos)
     {
         EntityClass ec = EntityClass.ById(_entityClass);
@@ -358,6 +364,7 @@ public class EntitySpawner
     public string entityGroup;
     public Vector3 position;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Spawn(World _world)
     {
         int lastClassId = -1;
@@ -377,6 +384,7 @@ public class SpawnManagerBiomes
 
     public SpawnManagerBiomes(World _world) { world = _world; }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update(string _spawnerName, bool _bSpawnEnemyEntities, object _userData)
     {
         if (!_bSpawnEnemyEntities || !(_userData is Vector3 pos) || world.Entities.Count - world.Players.Count >= MaxAlive)
@@ -438,6 +446,7 @@ public class World
 
     public float GetHeightAt(float _x, float _z) => terrainHeight;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SpawnEntityInWorld(Entity _entity)
     {
         if (_entity == null)
@@ -474,10 +483,12 @@ public class GameManager : MonoBehaviour
         Instance = this;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SpawnEntityInWorld(Entity _entity) => World.SpawnEntityInWorld(_entity);
 
     // One frame: world time advances, sleeper volumes near a player spawn, and every
     // SpawnIntervalFrames the biome spawner runs.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
         World.worldTime++;
