@@ -918,6 +918,8 @@ namespace GarroRel
                 catch
                 {
                 }
+
+                TryApplySpawnRateBonus(_entity);
             }
             catch
             {

@@ -1,0 +1,119 @@
+// The spawn hooks as the server stand-in's world drives them, and the rule picks they rest on.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace GarroRel.Tests
+{
+    public class SpawnTests
+    {
+        private static readonly string[] MainGs100Classes =
+        {
+            "GARDENIAZombieRunnerTier1", "GARDENIAZombieBruteTier2", "GARDENIAZombieBossTier2", "GARDENIAZombieCrawlerTier1"
+        };
+
+        [Fact]
+        public void BiomeSpawnerSpawnsRuleClassesForEachPlayersStageAndBiome()
+        {
+            TestServer.EnsureStarted();
+            World world = DedicatedServer.GameManager.World;
+            var before = new HashSet<int>(world.Entities.list.Select(e => e.entityId));
+            TestServer.Frames(20 * 12);
+
+            List<string> ClassesNear(int playerId)
+            {
+                Vector3 at = world.GetEntity(playerId).position;
+                return world.Entities.list
+                    .Where(e => !before.Contains(e.entityId) && Vector3.Distance(e.position, at) < 100f)
+                    .Select(e => e.EntityClass.entityClassName).ToList();
+            }
+
+            // Player 171 (gs 150) stands in the forest and draws from the main rules' GS 100 block.
+            List<string> near171 = ClassesNear(171);
+            Assert.NotEmpty(near171);
+            Assert.All(near171, c => Assert.Contains(c, MainGs100Classes));
+            // Player 172 (gs 20) is below activation; the low-GS rules take over.
+            List<string> near172 = ClassesNear(172);
+            Assert.NotEmpty(near172);
+            Assert.All(near172, c => Assert.Equal("GARDENIAZombieCrawlerTier1", c));
+        }
+
+        [Fact]
+        public void StatusShowsTheLoadedRules()
+        {
+            TestServer.Frames(20);
+            string status = TestServer.Run("gardenia status");
+            Assert.Contains("activation GS   = 100", status);
+            Assert.Contains("[Tier 1-2]", status);
+        }
+
+        private static ServerSpawnController Controller(string json)
+        {
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".json");
+            File.WriteAllText(path, json);
+            return ServerSpawnController.CreateFromFile(path);
+        }
+
+        private const string DayNightRules = @"{ ""activationGameStage"": -1, ""tiers"": [ { ""minGameStage"": 100, ""maxGameStage"": 199, ""entries"": [
+            { ""tier"": 1, ""entityClass"": ""dayOne"", ""weights"": [ { ""biome"": ""forest"", ""day"": 1, ""night"": 0 } ] },
+            { ""tier"": 1, ""entityClass"": ""nightOne"", ""weights"": [ { ""biome"": ""forest"", ""day"": 0, ""night"": 1 } ] },
+            { ""tier"": 2, ""isBoss"": true, ""entityClass"": ""bossTwo"", ""weights"": [ { ""biome"": ""forest"", ""day"": 5, ""night"": 5 } ] } ] } ] }";
+
+        [Fact]
+        public void PicksFollowStageBiomeNightAndBossFlags()
+        {
+            ServerSpawnController c = Controller(DayNightRules);
+            var random = new Random(3);
+            // A negative activation becomes the lowest block minimum.
+            Assert.Equal(100, c.GetActivationGameStage());
+            for (int i = 0; i < 20; i++)
+            {
+                Assert.True(c.TrySelectEntityClass(150, "forest", false, random, false, false, out string day));
+                Assert.Equal("dayOne", day);
+                Assert.True(c.TrySelectEntityClass(150, "forest", true, random, false, false, out string night));
+                Assert.Equal("nightOne", night);
+            }
+            Assert.True(c.TrySelectEntityClass(150, "forest", false, random, true, true, out string boss));
+            Assert.Equal("bossTwo", boss);
+            Assert.True(c.IsBossEntityClass(150, "bossTwo"));
+            // A stage outside every block and a biome without weights pick nothing.
+            Assert.False(c.TrySelectEntityClass(250, "forest", false, random, false, false, out _));
+            Assert.False(c.TrySelectEntityClass(150, "desert", false, random, false, false, out _));
+        }
+
+        [Fact]
+        public void MergeAppendsSameRangeAddsNewRangeAndLowersActivation()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            string main = Path.Combine(dir, "Mods", "A", "Config", "SylanoCustomZombieSpawnRules.json");
+            string addon = Path.Combine(dir, "Mods", "B", "SylanoCustomZombieSpawnRules.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(main));
+            Directory.CreateDirectory(Path.GetDirectoryName(addon));
+            File.WriteAllText(main, DayNightRules);
+            File.WriteAllText(addon, @"{ ""activationGameStage"": 50, ""tiers"": [
+                { ""minGameStage"": 100, ""maxGameStage"": 199, ""entries"": [ { ""tier"": 1, ""entityClass"": ""addonOne"", ""weights"": [] } ] },
+                { ""minGameStage"": 50, ""maxGameStage"": 99, ""entries"": [ { ""tier"": 1, ""entityClass"": ""lowOne"", ""weights"": [ { ""biome"": ""desert"", ""day"": 1, ""night"": 1 } ] } ] } ] }");
+            // A group whose name carries GS100 adds its classes to the GS 100 block; GS12 has too few digits.
+            File.WriteAllText(Path.Combine(dir, "Mods", "A", "Config", "gamestages.xml"),
+                "<gamestages><spawn group=\"hordeGS100\"/><spawn group=\"hordeGS12\"/></gamestages>");
+            File.WriteAllText(Path.Combine(dir, "Mods", "A", "Config", "entitygroups.xml"),
+                "<entitygroups><entitygroup name=\"hordeGS100\">\n xmlOne, 0.5\n dayOne, 1\n</entitygroup><entitygroup name=\"hordeGS12\">xmlTwo</entitygroup></entitygroups>");
+
+            ServerSpawnController c = ServerSpawnController.CreateFromMods(main);
+
+            Assert.Equal(50, c.GetActivationGameStage());
+            Assert.True(c.TrySelectEntityClass(60, "desert", false, new Random(1), false, false, out string low));
+            Assert.Equal("lowOne", low);
+            string status = c.GetStatusString();
+            Assert.Contains("tiers           = 2", status);
+            // 3 main, 2 addon, and xmlOne (dayOne is already there; xmlTwo's group matches no block).
+            Assert.Contains("total entries   = 6", status);
+            // XML classes weigh 1 in the five biomes, so xmlOne is the only snow pick.
+            Assert.True(c.TrySelectEntityClass(150, "snow", true, new Random(1), false, false, out string snow));
+            Assert.Equal("xmlOne", snow);
+        }
+    }
+}
