@@ -50,6 +50,60 @@ namespace GarroRel.Tests
             Assert.Contains("[Tier 1-2]", status);
         }
 
+        [Fact]
+        public void GameManagerLoopKeepsNewbieProtectionOnLowStagePlayersOnly()
+        {
+            TestServer.EnsureStarted();
+            World world = DedicatedServer.GameManager.World;
+            var low = (EntityPlayer)world.GetEntity(172);
+            var high = (EntityPlayer)world.GetEntity(171);
+            // The loop runs at most every 5 s of real time.
+            for (int i = 0; i < 40 && !low.Buffs.HasBuff("buffGARDENIANewbieProtection"); i++)
+            {
+                TestServer.Frames(1);
+                System.Threading.Thread.Sleep(200);
+            }
+            Assert.True(low.Buffs.HasBuff("buffGARDENIANewbieProtection"));
+            Assert.False(high.Buffs.HasBuff("buffGARDENIANewbieProtection"));
+        }
+
+        [Fact]
+        public void SpawnRateBoostAddsSameTierExtrasNearEachSpawn()
+        {
+            TestServer.EnsureStarted();
+            World world = DedicatedServer.GameManager.World;
+            int before = world.Entities.list.Max(e => e.entityId);
+            SpawnDebugPatcher.SetTemporarySpawnRateMultiplier(3, 1, "test", out _);
+            try { TestServer.Run("gardenia spawn GARDENIAZombieBruteTier2"); }
+            finally { SpawnDebugPatcher.SetTemporarySpawnRateMultiplier(1, 1, "test", out _); }
+
+            // x3 gives the spawn itself and two tier-2 extras of the forest.
+            List<Entity> added = world.Entities.list.Where(e => e.entityId > before).ToList();
+            Assert.Equal(3, added.Count);
+            Assert.All(added, e => Assert.Contains(e.EntityClass.entityClassName, new[] { "GARDENIAZombieBruteTier2", "GARDENIAZombieBossTier2" }));
+        }
+
+        [Fact]
+        public void KillReplacementEventSpawnsASameTierCreature()
+        {
+            TestServer.EnsureStarted();
+            World world = DedicatedServer.GameManager.World;
+            TestServer.Run("gardenia spawn GARDENIAZombieRunnerTier1");
+            Entity victim = world.Entities.list.Last();
+            SpawnDebugPatcher.SetKillReplacementEvent(1, "test", out _);
+            try { TestServer.Capture(() => ((EntityAlive)victim).Kill(null)); }
+            finally
+            {
+                typeof(SpawnDebugPatcher).GetField("_killReplacementActive", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
+            }
+
+            Entity replacement = world.Entities.list.Last();
+            Assert.True(replacement.entityId > victim.entityId);
+            Assert.Contains(replacement.EntityClass.entityClassName, new[] { "GARDENIAZombieRunnerTier1", "GARDENIAZombieCrawlerTier1" });
+            float distance = Vector3.Distance(replacement.position, victim.position);
+            Assert.InRange(distance, 7.9f, 24.2f);
+        }
+
         private static ServerSpawnController Controller(string json)
         {
             string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".json");
