@@ -27,8 +27,8 @@ namespace GarroRel.Tests
         {
             Assert.Contains("Controller reset", TestServer.Run("gardenia reload"));
             Assert.Contains("Controller not loaded yet", TestServer.Run("gardenia status"));
-            // Room for the biome spawner, whose next pick loads the rules again.
-            TestServer.Run("gardenia killwild");
+            // The biome spawner's next pick loads the rules again.
+            TestServer.ClearCreatures();
             Assert.Contains("Controller ready", TestServer.Frames(20 * 3));
         }
 

@@ -20,6 +20,7 @@ namespace GarroRel.Tests
         {
             TestServer.EnsureStarted();
             World world = DedicatedServer.GameManager.World;
+            TestServer.ClearCreatures();
             var before = new HashSet<int>(world.Entities.list.Select(e => e.entityId));
             TestServer.Frames(20 * 12);
 
@@ -31,7 +32,7 @@ namespace GarroRel.Tests
                     .Select(e => e.EntityClass.entityClassName).ToList();
             }
 
-            // Player 171 (gs 150) stands in the forest and draws from the main rules' GS 100 block.
+            // Player 171 (gs 150) stands in the wasteland and draws from the main rules' GS 100 block.
             List<string> near171 = ClassesNear(171);
             Assert.NotEmpty(near171);
             Assert.All(near171, c => Assert.Contains(c, MainGs100Classes));

@@ -1,6 +1,7 @@
 // Starts the server stand-in once for all tests and runs console lines on it, returning what they printed.
 using System;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -11,6 +12,11 @@ namespace GarroRel.Tests
     {
         private static readonly object StartLock = new object();
         private static bool _started;
+
+        // Starts the server before any test touches the mod's types, so the mod is the copy the server loads
+        // from its Mods folder, as in the game, and not the one beside the tests.
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void StartBeforeTests() => EnsureStarted();
 
         public static void EnsureStarted()
         {
@@ -37,6 +43,13 @@ namespace GarroRel.Tests
                 for (int i = 0; i < count; i++)
                     DedicatedServer.GameManager.Update();
             });
+        }
+
+        // Removes every creature but the players, leaving the biome spawner room under its cap.
+        public static void ClearCreatures()
+        {
+            World world = DedicatedServer.GameManager.World;
+            Capture(() => world.Entities.list.Where(e => !(e is EntityPlayer)).ToList().ForEach(world.RemoveEntity));
         }
 
         public static string Capture(Action action)

@@ -1,7 +1,8 @@
 // Stand-in of the game's dedicated server console; not the game. It does the game's part for the mod:
 // lays out Mods/<mod>/ with the mod's build output, loads each mod's dll, calls InitMod on its IModApi
 // classes, registers its console commands, holds a small world with two players and ticks it, and runs
-// the lines typed on standard input as console commands.
+// the lines typed on standard input as console commands. Given a Mods folder as argument, it loads that
+// folder as it is.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -20,7 +21,10 @@ public static class DedicatedServer
 
     public static void Main(string[] _args)
     {
-        Start(Path.Combine(AppContext.BaseDirectory, "Mods"));
+        if (_args.Length > 0)
+            Start(_args[0], false);
+        else
+            Start(Path.Combine(AppContext.BaseDirectory, "Mods"));
         var ticker = new Thread(() =>
         {
             while (true)
@@ -39,7 +43,7 @@ public static class DedicatedServer
     }
 
     // Builds the world, lays out and loads the mods; returns the game manager that a frame runs on.
-    public static GameManager Start(string _modsDir)
+    public static GameManager Start(string _modsDir, bool _layOut = true)
     {
         var world = new World();
         world.BiomeBounds.Add(new KeyValuePair<int, BiomeDefinition>(500, new BiomeDefinition("pine_forest", "ZombiesAll", "ZombiesNight")));
@@ -53,10 +57,15 @@ public static class DedicatedServer
         EntityClass.Register("npcTraderJoel", false);
         EntityClass.Register("playerMale", false);
 
-        AddPlayer(world, 171, new Vector3(100f, 40f, 100f), 150);
+        AddPlayer(world, 171, new Vector3(1100f, 40f, 100f), 150);
         AddPlayer(world, 172, new Vector3(700f, 40f, 100f), 20);
 
-        LayOutMod(_modsDir, "GarroRel", ModBuildDir());
+        if (_layOut)
+        {
+            LayOutMod(_modsDir, "GarroRel", BuildDir("ModBuildDir"));
+            foreach (string dll in Directory.GetFiles(BuildDir("CompanionBuildDir"), "Sylano*.dll"))
+                File.Copy(dll, Path.Combine(_modsDir, "GarroRel", Path.GetFileName(dll)), true);
+        }
         foreach (string modDir in Directory.GetDirectories(_modsDir).OrderBy(d => d, StringComparer.OrdinalIgnoreCase))
             LoadGroups(Path.Combine(modDir, "Config", "entitygroups.xml"));
         foreach (string modDir in Directory.GetDirectories(_modsDir).OrderBy(d => d, StringComparer.OrdinalIgnoreCase))
@@ -64,8 +73,8 @@ public static class DedicatedServer
         return GameManager;
     }
 
-    private static string ModBuildDir() =>
-        typeof(DedicatedServer).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "ModBuildDir").Value;
+    private static string BuildDir(string _key) =>
+        typeof(DedicatedServer).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == _key).Value;
 
     private static void AddPlayer(World _world, int _id, Vector3 _pos, int _gameStage)
     {
