@@ -43,6 +43,31 @@ namespace GarroRel.Tests
         }
 
         [Fact]
+        public void TierTwoLeaderBringsRegisteredFollowersFromItsBlock()
+        {
+            TestServer.EnsureStarted();
+            World world = DedicatedServer.GameManager.World;
+            ulong time = world.worldTime;
+            var before = SpawnDebugPatcher.ActiveLeaderGroups.Keys.ToList();
+            // At night the spawner uses the night group, whose leader cooldown no other test has started.
+            world.worldTime = time - time % 24000 + 23000;
+            try
+            {
+                for (int i = 0; i < 60 && SpawnDebugPatcher.ActiveLeaderGroups.Keys.All(before.Contains); i++)
+                {
+                    TestServer.ClearCreatures();
+                    TestServer.Capture(() => DedicatedServer.GameManager.spawnManagerBiomes.Update("test", true, new Vector3(1120f, 40f, 100f)));
+                }
+            }
+            finally { world.worldTime = time; }
+
+            var group = SpawnDebugPatcher.ActiveLeaderGroups.Single(g => !before.Contains(g.Key));
+            Assert.Contains(world.GetEntity(group.Key).EntityClass.entityClassName, new[] { "GARDENIAZombieBruteTier2", "GARDENIAZombieBossTier2" });
+            Assert.NotEmpty(group.Value);
+            Assert.All(group.Value, id => Assert.Contains(world.GetEntity(id).EntityClass.entityClassName, MainGs100Classes));
+        }
+
+        [Fact]
         public void StatusShowsTheLoadedRules()
         {
             TestServer.Frames(20);
