@@ -68,6 +68,24 @@ namespace GarroRel.Tests
         }
 
         [Fact]
+        public void StormRaisesTheWildernessTierWhenStormEventsAreOn()
+        {
+            TestServer.ClearCreatures();
+            StormSettings storm = SpawnDebugPatcher.Settings.StormEvents;
+            storm.Enabled = true;
+            WeatherManager.Instance.stormStrength = 1f;
+            string log;
+            try { log = TestServer.Frames(20 * 6); }
+            finally
+            {
+                storm.Enabled = false;
+                WeatherManager.Instance.stormStrength = 0f;
+                SpawnDebugPatcher.BiomeEscalationLevels.Clear();
+            }
+            Assert.Contains("hazardBoost=0 stormBoost=1", log);
+        }
+
+        [Fact]
         public void StatusShowsTheLoadedRules()
         {
             TestServer.Frames(20);

@@ -411,6 +411,15 @@ public class SpawnManagerBiomes
     }
 }
 
+// The weather: a storm strength from 0 (calm) to 1.
+public class WeatherManager
+{
+    public static WeatherManager Instance { get; } = new WeatherManager();
+    public float stormStrength;
+
+    public float GetStormStrength() => stormStrength;
+}
+
 public class World
 {
     public DictionaryList<int, Entity> Entities = new DictionaryList<int, Entity>();
