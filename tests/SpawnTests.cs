@@ -86,6 +86,31 @@ namespace GarroRel.Tests
         }
 
         [Fact]
+        public void QuestPoiSleepersTakeTheActiveQuestsTier()
+        {
+            TestServer.ClearCreatures();
+            World world = DedicatedServer.GameManager.World;
+            var player = (EntityPlayer)world.GetEntity(171);
+            var poi = new PrefabInstance { name = "gardeniaPoi", boundingBoxPosition = new Vector3i(1130, 40, 90), boundingBoxSize = new Vector3i(20, 10, 20) };
+            var quest = new Quest { ID = "gardenia_clear_T02", QuestPrefab = poi, CurrentState = Quest.QuestState.InProgress, CurrentPhase = 1 };
+            var volume = new SleeperVolume { PrefabInstance = poi, spawnPosition = new Vector3(1140f, 40f, 100f) };
+            EntityGroups.Add("GARDENIAZombieExtremePOIGS100", "zombieBoe", 1f);
+            volume.SleeperClasses.AddRange(Enumerable.Repeat("GARDENIAZombieExtremePOIGS100", 4));
+            player.QuestJournal.ActiveQuests.Add(quest);
+            DedicatedServer.GameManager.sleeperVolumes.Add(volume);
+            string log;
+            try { log = TestServer.Frames(6); }
+            finally
+            {
+                DedicatedServer.GameManager.sleeperVolumes.Remove(volume);
+                player.QuestJournal.ActiveQuests.Remove(quest);
+            }
+            // Sleepers after the first find a fresh spawn context and take the quest's tier 2.
+            Assert.Contains(" tier-override=2 ", log);
+            Assert.Contains(world.Entities.list, e => e.position.x == 1140f && e.EntityClass.entityClassName.EndsWith("Tier2"));
+        }
+
+        [Fact]
         public void StatusShowsTheLoadedRules()
         {
             TestServer.Frames(20);
