@@ -120,18 +120,26 @@ namespace GarroRel.Tests
         }
 
         [Fact]
-        public void GameManagerLoopKeepsNewbieProtectionOnLowStagePlayersOnly()
+        public void GameManagerLoopAppliesNewbieProtectionAndHeatToLivePlayers()
         {
             TestServer.EnsureStarted();
             World world = DedicatedServer.GameManager.World;
             var low = (EntityPlayer)world.GetEntity(172);
             var high = (EntityPlayer)world.GetEntity(171);
-            // The loop runs at most every 5 s of real time.
-            for (int i = 0; i < 40 && !low.Buffs.HasBuff("buffGARDENIANewbieProtection"); i++)
+            // 40 kills in the first player's cell make 20 % heat, read back through the Events module.
+            TestServer.Run("gardenia hm set 40");
+            try
             {
-                TestServer.Frames(1);
-                System.Threading.Thread.Sleep(200);
+                // The loop runs at most every 5 s of real time.
+                for (int i = 0; i < 40 && !(high.Buffs.CustomVars.TryGetValue("gardeniaHeatPct", out float heat) && heat == 20f); i++)
+                {
+                    TestServer.Frames(1);
+                    System.Threading.Thread.Sleep(200);
+                }
             }
+            finally { TestServer.Run("gardenia hm reset"); }
+            Assert.Equal(20f, high.Buffs.CustomVars["gardeniaHeatPct"]);
+            Assert.True(high.Buffs.HasBuff("buffGARDENIAHeatL0"));
             Assert.True(low.Buffs.HasBuff("buffGARDENIANewbieProtection"));
             Assert.False(high.Buffs.HasBuff("buffGARDENIANewbieProtection"));
         }
