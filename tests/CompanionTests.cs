@@ -71,7 +71,7 @@ namespace GarroRel.Tests
             }
             finally
             {
-                typeof(SpawnDebugPatcher).GetField("_killReplacementActive", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
+                TestServer.EndKillReplacement();
                 SpawnDebugPatcher.SetTemporarySpawnRateMultiplier(1, 1, "test", out _);
                 SpawnDebugPatcher.SetGhostOnKillActive(false);
                 SpawnDebugPatcher.BiomeBossTiers.Clear();

@@ -171,7 +171,7 @@ namespace GarroRel.Tests
             try { TestServer.Capture(() => ((EntityAlive)victim).Kill(null)); }
             finally
             {
-                typeof(SpawnDebugPatcher).GetField("_killReplacementActive", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
+                TestServer.EndKillReplacement();
             }
 
             Entity replacement = world.Entities.list.Last();

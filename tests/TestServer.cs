@@ -52,6 +52,10 @@ namespace GarroRel.Tests
             Capture(() => world.Entities.list.Where(e => !(e is EntityPlayer)).ToList().ForEach(world.RemoveEntity));
         }
 
+        // Ends the mod's kill-replacement event, which has no switch of its own and lasts at least a minute.
+        public static void EndKillReplacement() =>
+            typeof(SpawnDebugPatcher).GetField("_killReplacementActive", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
+
         public static string Capture(Action action)
         {
             lock (DedicatedServer.Lock)
