@@ -723,12 +723,13 @@ namespace GarroRel
                 }
 
                 // ----------------------------------------------------------------
-                // STORM EVENT: outside BloodMoon and Wilderness, raise the spawn tier
-                //   while a storm is active at the spawn position
+                // STORM EVENT: outside BloodMoon and Wilderness and above the newbie game stage
+                //   cap, raise the spawn tier while a storm is active at the spawn position
                 //   (StormEvents.Enabled && SpawnTierBoostEnabled && SpawnTierBoost > 0).
                 // ----------------------------------------------------------------
                 if (spawnContext != SpawnContextCategory.BloodMoon
-                    && spawnContext != SpawnContextCategory.Wilderness)
+                    && spawnContext != SpawnContextCategory.Wilderness
+                    && !newbieProtectionGsGate)
                 {
                     // Wilderness is excluded here because its tier-pool path has already added
                     // storm steps before selection.
@@ -756,7 +757,7 @@ namespace GarroRel
                                 if (boostedTier != curTier)
                                 {
                                     string boostedCandidate = string.Empty;
-                                    if (bmBossRollHit)
+                                    if (isBossEntity)
                                     {
                                         lock (RandomSync)
                                             controller.TrySelectBossAtAbsoluteTier(
@@ -829,13 +830,14 @@ namespace GarroRel
                 }
 
                 // The escalation boost skips blood moon, bosses, safe biomes, wilderness tier-pool
-                // spawns and spawns covered by the heatmap immunity buff. The escalation level is
-                // used as a step count: level 2 on a tier-8 class can reach tier 10 if both higher
-                // tiers have entries.
+                // spawns, newbie-protected game stages and spawns covered by the heatmap immunity
+                // buff. The escalation level is used as a step count: level 2 on a tier-8 class can
+                // reach tier 10 if both higher tiers have entries.
                 if (spawnContext != SpawnContextCategory.BloodMoon
                     && !isBossEntity
                     && !IsSafeBiomeByModule(normalizedBiome)
                     && !usePoolWildernessTier
+                    && !newbieProtectionGsGate
                     && !HasHeatmapImmunityBuffForCurrentSpawn())
                 {
                     if (!TryGetBiomeEscalationLevel(normalizedBiome, out int biomeTierCap))

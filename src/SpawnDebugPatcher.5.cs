@@ -447,9 +447,10 @@ namespace GarroRel
         private static bool IsSpawnInsideActiveQuestPoi(object questObject)
         {
             Quest quest = questObject as Quest;
-            // Only a Quest in InProgress with phase 1 or more can pass; any other object,
-            // including a wrapper that is not a Quest, fails here.
-            if (quest == null || quest.CurrentState != Quest.QuestState.InProgress || quest.CurrentPhase < 1)
+            // Only a Quest in InProgress can pass; any other object, including a wrapper that is
+            // not a Quest, fails here. The phase is left to the caller, which waives it during a
+            // rally.
+            if (quest == null || quest.CurrentState != Quest.QuestState.InProgress)
                 return false;
 
             // _currentSleeperVolume supplies the prefab the spawn is attributed to; without it
@@ -625,11 +626,11 @@ namespace GarroRel
         // quest GARDENIA en cours dont le POI correspond au spawn.
         private static bool TryGetPlayerGARDENIAQuestTier(int playerId, out int tier)
         {
-            // Walks every player in the world list. For each one it reads the journal's quest
-            // collections by reflection and takes the first quest that passes the id, tier, state,
-            // phase, POI and distance checks. A match with no spawn position, or in a world with a
-            // single player, returns at once; otherwise the matching player nearest the spawn
-            // supplies the tier.
+            // Walks the world list for the player with this id. It reads that player's journal's
+            // quest collections by reflection and takes the first quest that passes the id, tier,
+            // state, phase, POI and distance checks. A match with no spawn position, or in a world
+            // with a single player, returns at once; otherwise the matching player nearest the
+            // spawn supplies the tier.
             tier = 0;
             try
             {
@@ -666,7 +667,7 @@ namespace GarroRel
                     if (candidate == null) continue;
 
                     int candidatePlayerId;
-                    if (!TryGetEntityId(candidate, out candidatePlayerId)) continue;
+                    if (!TryGetEntityId(candidate, out candidatePlayerId) || candidatePlayerId != playerId) continue;
 
                     // One-time dump of the candidate's property and field names containing
                     // "quest", matched case-insensitively, to show which members the runtime type
@@ -924,11 +925,11 @@ namespace GarroRel
                         // Distance check: reject if spawn is far from the quest POI.
                         // Without this, ANY zombie from a player with an GARDENIA quest anywhere on the map
                         // would be boosted, regardless of where it actually spawned.
+                        // withinPoi starts true, so a quest with no readable Vector3 position, or
+                        // a spawn with no position, passes the distance test.
+                        bool withinPoi = true;
                         if (hasSpawnPos)
                         {
-                            // withinPoi starts true, so a quest with no readable Vector3 position
-                            // passes the distance test.
-                            bool withinPoi = true;
                             Vector3 poiPos;
                             object poiPosition;
                             if (TryGetObjectMember(questObj, out poiPosition,
@@ -954,15 +955,15 @@ namespace GarroRel
                                     }
                                 }
                             }
+                        }
 
-                            // A tier is recorded only inside this spawn-position branch. The first
-                            // quest that reaches it ends the inner loop, and the check below ends
-                            // the outer one, so the result is the first match in collection order.
-                            if (withinPoi)
-                            {
-                                highestTier = parsed;
-                                break;
-                            }
+                        // The first quest that reaches here within the POI ends the inner loop,
+                        // and the check below ends the outer one, so the result is the first
+                        // match in collection order.
+                        if (withinPoi)
+                        {
+                            highestTier = parsed;
+                            break;
                         }
                     }
 

@@ -970,10 +970,10 @@ namespace GarroRel
         }
 
         /// <summary>
-        /// Null gives an empty string, strings are truncated, and primitives use ToString. Other
-        /// objects are shown as "TypeName:value", where the value comes from the first property
-        /// found among the listed names. Without such a property, ToString is used instead. Both of
-        /// these forms are cut to 100 characters.
+        /// Null gives an empty string, strings are cut to 100 characters, and primitives use
+        /// ToString. Other objects are shown as "TypeName:value", where the value comes from the
+        /// first property found among the listed names. Without such a property, ToString is used
+        /// instead. Both of these forms are cut to 100 characters as well.
         /// </summary>
         private static string DescribeArgument(object arg)
         {
@@ -984,7 +984,7 @@ namespace GarroRel
 
             if (arg is string)
             {
-                return Truncate((string)arg, MissingClassBlacklistDelaySeconds);
+                return Truncate((string)arg, 100);
             }
 
             Type type = arg.GetType();

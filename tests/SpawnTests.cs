@@ -85,14 +85,19 @@ namespace GarroRel.Tests
             Assert.Contains("hazardBoost=0 stormBoost=1", log);
         }
 
-        [Fact]
-        public void QuestPoiSleepersTakeTheActiveQuestsTier()
+        // A parent quest stays at phase 0; an active rally at its POI lets it through all the same.
+        [Theory]
+        [InlineData(1, false)]
+        [InlineData(0, true)]
+        public void QuestPoiSleepersTakeTheActiveQuestsTier(byte phase, bool rally)
         {
             TestServer.ClearCreatures();
             World world = DedicatedServer.GameManager.World;
             var player = (EntityPlayer)world.GetEntity(171);
             var poi = new PrefabInstance { name = "gardeniaPoi", boundingBoxPosition = new Vector3i(1130, 40, 90), boundingBoxSize = new Vector3i(20, 10, 20) };
-            var quest = new Quest { ID = "gardenia_clear_T02", QuestPrefab = poi, CurrentState = Quest.QuestState.InProgress, CurrentPhase = 1 };
+            var quest = new Quest { ID = "gardenia_clear_T02", QuestPrefab = poi, CurrentState = Quest.QuestState.InProgress, CurrentPhase = phase };
+            if (rally)
+                SpawnDebugPatcher.PlayerQuestRallyActive[171] = new Vector3(1140f, 40f, 100f);
             var volume = new SleeperVolume { PrefabInstance = poi, spawnPosition = new Vector3(1140f, 40f, 100f) };
             EntityGroups.Add("GARDENIAZombieExtremePOIGS100", "zombieBoe", 1f);
             volume.SleeperClasses.AddRange(Enumerable.Repeat("GARDENIAZombieExtremePOIGS100", 4));
@@ -104,10 +109,51 @@ namespace GarroRel.Tests
             {
                 DedicatedServer.GameManager.sleeperVolumes.Remove(volume);
                 player.QuestJournal.ActiveQuests.Remove(quest);
+                SpawnDebugPatcher.PlayerQuestRallyActive.Clear();
             }
-            // Sleepers after the first find a fresh spawn context and take the quest's tier 2.
-            Assert.Contains(" tier-override=2 ", log);
+            // Sleepers after the first find a fresh spawn context and take the tier of the quest's holder.
+            Assert.Contains(" tier-override=2 player=171 ", log);
             Assert.Contains(world.Entities.list, e => e.position.x == 1140f && e.EntityClass.entityClassName.EndsWith("Tier2"));
+        }
+
+        [Theory]
+        [InlineData(true, 0)]
+        [InlineData(false, 1)]
+        public void NewbiePoiSpawnsGetNeitherStormNorEscalationBoost(bool storm, int escalation)
+        {
+            // An addon gives the low-GS desert crawler a night-only second tier, which only a boost reaches by day.
+            string addon = Path.Combine(AppContext.BaseDirectory, "Mods", "NewbieAddon");
+            Directory.CreateDirectory(addon);
+            File.WriteAllText(Path.Combine(addon, "SylanoCustomZombieSpawnRulesLowGS.json"), @"{ ""activationGameStage"": 0, ""tiers"": [ { ""minGameStage"": 0, ""maxGameStage"": 99, ""entries"": [
+                { ""tier"": 2, ""entityClass"": ""GARDENIAZombieCrawlerTier2"", ""weights"": [ { ""biome"": ""desert"", ""day"": 0, ""night"": 1 } ] } ] } ] }");
+            if (EntityClass.GetId("GARDENIAZombieCrawlerTier2") < 0)
+                EntityClass.Register("GARDENIAZombieCrawlerTier2");
+            TestServer.Run("gardenia reload");
+            TestServer.ClearCreatures();
+            World world = DedicatedServer.GameManager.World;
+            // Sleepers beside player 172 (gs 20) in the desert, during a storm or with the desert escalated.
+            var volume = new SleeperVolume { PrefabInstance = new PrefabInstance { name = "newbiePoi" }, spawnPosition = new Vector3(720f, 40f, 100f) };
+            EntityGroups.Add("GARDENIAZombieExtremePOIGS050", "zombieBoe", 1f);
+            volume.SleeperClasses.AddRange(Enumerable.Repeat("GARDENIAZombieExtremePOIGS050", 8));
+            DedicatedServer.GameManager.sleeperVolumes.Add(volume);
+            SpawnDebugPatcher.Settings.StormEvents.Enabled = storm;
+            WeatherManager.Instance.stormStrength = 1f;
+            SpawnDebugPatcher.BiomeEscalationLevels["desert"] = escalation;
+            try { TestServer.Frames(10); }
+            finally
+            {
+                DedicatedServer.GameManager.sleeperVolumes.Remove(volume);
+                SpawnDebugPatcher.Settings.StormEvents.Enabled = false;
+                WeatherManager.Instance.stormStrength = 0f;
+                SpawnDebugPatcher.BiomeEscalationLevels.Clear();
+                Directory.Delete(addon, true);
+                TestServer.Run("gardenia reload");
+            }
+            // The first sleeper has no spawn context yet and keeps the game's pick.
+            List<string> sleepers = world.Entities.list.Where(e => e.position.x == 720f).Select(e => e.EntityClass.entityClassName)
+                .Where(c => c.StartsWith("GARDENIA")).ToList();
+            Assert.NotEmpty(sleepers);
+            Assert.All(sleepers, c => Assert.Equal("GARDENIAZombieCrawlerTier1", c));
         }
 
         [Fact]
