@@ -629,8 +629,9 @@ namespace GarroRel
             // Walks the world list for the player with this id. It reads that player's journal's
             // quest collections by reflection and takes the first quest that passes the id, tier,
             // state, phase, POI and distance checks. A match with no spawn position, or in a world
-            // with a single player, returns at once; otherwise the matching player nearest the
-            // spawn supplies the tier.
+            // with a single player, returns at once; otherwise it is returned after the scan.
+            // Choosing among several players' quests is left to
+            // TryGetAnyPlayerGARDENIAQuestTierForCurrentSpawn.
             tier = 0;
             try
             {
@@ -651,10 +652,9 @@ namespace GarroRel
                     return false;
                 }
 
-                // Compute spawn position once for distance-based disambiguation when multiple
-                // players in world have GARDENIA quests active (multi-joueur, allies en quest).
-                // The spawn near players with NO GARDENIA quest must NOT be boosted by another
-                // player's quest token.
+                // Compute spawn position once for the POI distance check. Only the asked player's
+                // quests count: the spawn near players with NO GARDENIA quest must NOT be boosted
+                // by another player's quest token (multi-joueur, allies en quest).
                 Vector3 spawnPos;
                 bool hasSpawnPos = TryGetSpawnContextPosition(out spawnPos);
                 EntityAlive bestMatchEntity = null;
