@@ -43,7 +43,6 @@ namespace GarroRel.Tests
         [Fact]
         public void SpawnPlacesTheClassNearTheFirstPlayer()
         {
-            TestServer.EnsureStarted();
             World world = DedicatedServer.GameManager.World;
             int before = world.Entities.list.Max(e => e.entityId);
             Assert.Contains("Spawned: zombieJoe", TestServer.Run("gardenia spawn zombieJoe"));
@@ -57,7 +56,6 @@ namespace GarroRel.Tests
         [Fact]
         public void ClassIdResolvesRegisteredClasses()
         {
-            TestServer.EnsureStarted();
             Assert.Contains("= " + EntityClass.GetId("GARDENIAZombieBruteTier3"), TestServer.Run("gardenia classid GARDENIAZombieBruteTier3"));
             Assert.Contains("Unknown entity: 'nosuch'", TestServer.Run("gardenia classid nosuch"));
             Assert.Contains("Usage: gardenia classid", TestServer.Run("gardenia classid"));

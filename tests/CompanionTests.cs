@@ -32,7 +32,6 @@ namespace GarroRel.Tests
         [Fact]
         public void Ai01ForcesABossWithEscortsThroughTheModule()
         {
-            TestServer.EnsureStarted();
             int before = DedicatedServer.GameManager.World.Entities.list.Count;
             Assert.Contains("[GARDENIA-AI01] mega-horde #", TestServer.Run("gardenia ai01 force"));
             // The boss and four escorts.
@@ -81,7 +80,6 @@ namespace GarroRel.Tests
         [Fact]
         public void WildernessEventsSpawnTheirMinionsAndEventsReportsThem()
         {
-            TestServer.EnsureStarted();
             World world = DedicatedServer.GameManager.World;
             foreach (string module in new[] { "Doomlord", "Druid", "Singerie", "Ghost", "Mushroom", "Headless", "Archer" })
             {
@@ -118,7 +116,6 @@ namespace GarroRel.Tests
         [Fact]
         public void AbsentModuleGivesTheNotLoadedAnswer()
         {
-            TestServer.EnsureStarted();
             string mods = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "Mods");
             string source = Path.Combine(System.AppContext.BaseDirectory, "Mods", "GarroRel");
             foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories).Where(f => !f.EndsWith("SylanoCustomZombieNemesis.dll")))

@@ -18,7 +18,6 @@ namespace GarroRel.Tests
         [Fact]
         public void BiomeSpawnerSpawnsRuleClassesForEachPlayersStageAndBiome()
         {
-            TestServer.EnsureStarted();
             World world = DedicatedServer.GameManager.World;
             TestServer.ClearCreatures();
             var before = new HashSet<int>(world.Entities.list.Select(e => e.entityId));
@@ -45,7 +44,6 @@ namespace GarroRel.Tests
         [Fact]
         public void TierTwoLeaderBringsRegisteredFollowersFromItsBlock()
         {
-            TestServer.EnsureStarted();
             World world = DedicatedServer.GameManager.World;
             ulong time = world.worldTime;
             var before = SpawnDebugPatcher.ActiveLeaderGroups.Keys.ToList();
@@ -168,7 +166,6 @@ namespace GarroRel.Tests
         [Fact]
         public void GameManagerLoopAppliesNewbieProtectionAndHeatToLivePlayers()
         {
-            TestServer.EnsureStarted();
             World world = DedicatedServer.GameManager.World;
             var low = (EntityPlayer)world.GetEntity(172);
             var high = (EntityPlayer)world.GetEntity(171);
@@ -193,7 +190,6 @@ namespace GarroRel.Tests
         [Fact]
         public void SpawnRateBoostAddsSameTierExtrasNearEachSpawn()
         {
-            TestServer.EnsureStarted();
             World world = DedicatedServer.GameManager.World;
             int before = world.Entities.list.Max(e => e.entityId);
             SpawnDebugPatcher.SetTemporarySpawnRateMultiplier(3, 1, "test", out _);
@@ -209,7 +205,6 @@ namespace GarroRel.Tests
         [Fact]
         public void KillReplacementEventSpawnsASameTierCreature()
         {
-            TestServer.EnsureStarted();
             World world = DedicatedServer.GameManager.World;
             TestServer.Run("gardenia spawn GARDENIAZombieRunnerTier1");
             Entity victim = world.Entities.list.Last();
