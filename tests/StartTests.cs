@@ -8,7 +8,6 @@ namespace GarroRel.Tests
         [Fact]
         public void ModStartsThroughServerAndAnswersHelp()
         {
-            TestServer.EnsureStarted();
             Assert.Single(DedicatedServer.Mods);
             Patches patches = Harmony.GetPatchInfo(typeof(EntityGroups).GetMethod(nameof(EntityGroups.GetRandomFromGroup)));
             Assert.Contains(patches.Postfixes, p => p.PatchMethod.Name == "GetRandomFromGroupPostfix");

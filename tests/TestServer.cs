@@ -10,34 +10,19 @@ namespace GarroRel.Tests
 {
     internal static class TestServer
     {
-        private static readonly object StartLock = new object();
-        private static bool _started;
-
         // Starts the server before any test touches the mod's types, so the mod is the copy the server loads
         // from its Mods folder, as in the game, and not the one beside the tests.
         [System.Runtime.CompilerServices.ModuleInitializer]
-        internal static void StartBeforeTests() => EnsureStarted();
-
-        public static void EnsureStarted()
-        {
-            lock (StartLock)
-            {
-                if (_started)
-                    return;
-                Capture(() => DedicatedServer.Start(Path.Combine(AppContext.BaseDirectory, "Mods")));
-                _started = true;
-            }
-        }
+        internal static void StartBeforeTests() =>
+            Capture(() => DedicatedServer.Start(Path.Combine(AppContext.BaseDirectory, "Mods")));
 
         public static string Run(string line)
         {
-            EnsureStarted();
             return Capture(() => SdtdConsole.Instance.ExecuteLine(line, new CommandSenderInfo()));
         }
 
         public static string Frames(int count)
         {
-            EnsureStarted();
             return Capture(() =>
             {
                 for (int i = 0; i < count; i++)
