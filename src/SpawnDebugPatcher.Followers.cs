@@ -127,7 +127,7 @@ namespace GarroRel
                 }
                 // The expiry time is stored beside the count, and the check above serves the
                 // cached count until realtimeSinceStartup passes it.
-                _cellZombieCountCache[cellKey] = (count, now + 3f);
+                _cellZombieCountCache[cellKey] = (count, now + CellZombieCountCacheTtl);
                 return count;
             }
             catch { return 0; }
@@ -326,7 +326,7 @@ namespace GarroRel
             // The 300-second cooldown starts before the zone check and before any candidates are
             // found. A leader blocked by the zone guard, or one that yields no followers, still
             // suppresses the key for five minutes.
-            _leaderGroupCooldownExpiry[key] = now + 300f;
+            _leaderGroupCooldownExpiry[key] = now + LeaderGroupCooldownSeconds;
 
             // Guard 2 — Leader zone: if an existing alive leader is within the exclusion radius, block new leader.
             if (hasLeaderSpawnPos)

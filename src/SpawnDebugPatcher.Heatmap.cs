@@ -716,7 +716,7 @@ namespace GarroRel
                 // Example: applied at 100 s, a check at 105 s with the buff present does nothing,
                 // and a check at 108 s re-applies.
                 if (!_playerNewbieProtectionBuffLastApplyTime.TryGetValue(entityId, out float lastApply)
-                    || now - lastApply >= 8f
+                    || now - lastApply >= HeatBuffRefreshIntervalSeconds
                     || !player.Buffs.HasBuff(NewbieProtectionBuffName))
                 {
                     player.Buffs.AddBuff(NewbieProtectionBuffName, HeatBuffAppliedDurationSeconds, true, false, -1f);
@@ -806,7 +806,7 @@ namespace GarroRel
                 // Target buff key: level*100 + tier for levels 1-5 (tier 5-15);
                 // -1 = buffGARDENIAHeatL0 (level 0 with heat), -2 = buffGARDENIASafeZone
                 // (safe biome), 0 = no buff.
-                int clampedBiomeLvl = Math.Min(Math.Max(biomeLvl, 0), 5);
+                int clampedBiomeLvl = Math.Min(Math.Max(biomeLvl, 0), MaxHazardLevel);
                 // Only when the level is positive, the tier is clamped to 5..15, and a missing
                 // tier (0) becomes 5. Level 2 with no tier gives key 205; level 7 with tier 20
                 // gives 515.
@@ -893,7 +893,7 @@ namespace GarroRel
                 // Re-apply when (a) enough time has elapsed since the last apply, or
                 // (b) the buff has vanished for any reason.
                 if (!_playerHeatBuffLastApplyTime.TryGetValue(entityId, out float last15)
-                    || now15 - last15 >= 8f
+                    || now15 - last15 >= HeatBuffRefreshIntervalSeconds
                     || !player.Buffs.HasBuff(buff15m))
                 {
                     // Uses the same 8 s / missing-buff rule and HeatBuffAppliedDurationSeconds as

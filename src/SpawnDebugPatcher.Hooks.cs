@@ -321,7 +321,7 @@ namespace GarroRel
         {
             float now = Time.realtimeSinceStartup;
             // Throttle to every 5 seconds.
-            if (now - _gmHeatBuffLastTick < 5f)
+            if (now - _gmHeatBuffLastTick < HeatBuffUpdateInterval)
             {
                 return;
             }
@@ -404,7 +404,7 @@ namespace GarroRel
                         currentLevel = 0;
                     }
                     // Clamps to 0..5: a stored -1 becomes 1, 4 becomes 5, and 5 stays 5.
-                    int nextLevel = Math.Min(5, Math.Max(0, currentLevel) + 1);
+                    int nextLevel = Math.Min(MaxHazardLevel, Math.Max(0, currentLevel) + 1);
                     BiomeEscalationLevels[biomeName] = nextLevel;
                     _stormEscalationAppliedBiomes.Add(biomeName);
                     LogPink("[GARDENIA-STORM] biome=" + biomeName + " storm-start escalation " + currentLevel + "->" + nextLevel + " (once this storm)");

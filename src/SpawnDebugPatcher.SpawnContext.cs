@@ -78,7 +78,7 @@ namespace GarroRel
                 return false;
             // Exactly 2000 ms still counts as fresh. Only the id and position are reset when
             // stale; the timestamp is left as it was.
-            if ((DateTime.UtcNow - _lastSpawnContextUtc).TotalMilliseconds <= 2000)
+            if ((DateTime.UtcNow - _lastSpawnContextUtc).TotalMilliseconds <= SpawnContextMaxAgeMs)
                 return true;
 
             _lastSpawnPlayerId = -1;
@@ -430,7 +430,7 @@ namespace GarroRel
             {
                 LogPink("[GARDENIA-Quest] rally-dist: player=" + playerId +
                         " spawn (" + (int)spawnPos.x + "," + (int)spawnPos.z +
-                        ") hors du rayon " + 250 + "m du POI (" + (int)rallyPos.x + "," + (int)rallyPos.z +
+                        ") hors du rayon " + QuestOverrideRadiusMeters + "m du POI (" + (int)rallyPos.x + "," + (int)rallyPos.z +
                         ") — override ignoré");
                 return false;
             }
@@ -479,10 +479,10 @@ namespace GarroRel
             // a sleeper at (100, 200) with size (30, 40) against a quest at (102, 199) with size
             // (31, 38) differs by at most 2 and matches; a quest at (104, 200) does not.
             bool samePoi =
-                Math.Abs(sleeperPos.x - questPosition.x) <= 3f &&
-                Math.Abs(sleeperPos.z - questPosition.z) <= 3f &&
-                Math.Abs(sleeperSize.x - questSize.x) <= 3f &&
-                Math.Abs(sleeperSize.z - questSize.z) <= 3f;
+                Math.Abs(sleeperPos.x - questPosition.x) <= QuestPoiPadding &&
+                Math.Abs(sleeperPos.z - questPosition.z) <= QuestPoiPadding &&
+                Math.Abs(sleeperSize.x - questSize.x) <= QuestPoiPadding &&
+                Math.Abs(sleeperSize.z - questSize.z) <= QuestPoiPadding;
 
             // The mismatch log key contains the sleeper's X/Z, so repeated spawns from the same
             // POI share one key.
@@ -537,7 +537,7 @@ namespace GarroRel
             ThrottledLog(
                 "quest-poi-legacy-" + reason + "-" + (allowed ? "allow" : "block"),
                 "[GARDENIA-Quest][POI_GUARD] mode=legacy-radius reason=" + reason + " result=" + (allowed ? "ALLOW" : "BLOCK") +
-                " distance=" + (int)Math.Sqrt(dx * dx + dz * dz) + "m max=" + 250 + "m");
+                " distance=" + (int)Math.Sqrt(dx * dx + dz * dz) + "m max=" + QuestOverrideRadiusMeters + "m");
             return allowed;
         }
 
@@ -950,7 +950,7 @@ namespace GarroRel
                                         LogPink("[GARDENIA-Quest] poi-dist: quest '" + idStr +
                                             "' skipped — spawn (" + (int)spawnPos.x + "," + (int)spawnPos.z +
                                             ") trop loin du POI (" + (int)poiPos.x + "," + (int)poiPos.z +
-                                            ") [>" + (int)Math.Sqrt((dx * dx) + (dz * dz)) + "m / max=" + 250 + "m]");
+                                            ") [>" + (int)Math.Sqrt((dx * dx) + (dz * dz)) + "m / max=" + QuestOverrideRadiusMeters + "m]");
                                         withinPoi = false;
                                     }
                                 }
