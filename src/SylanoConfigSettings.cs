@@ -50,26 +50,26 @@ namespace GarroRel
             {
                 return string.Empty;
             }
-            foreach (string global in directories)
+            foreach (string directory in directories)
             {
-                if (string.IsNullOrWhiteSpace(global))
+                if (string.IsNullOrWhiteSpace(directory))
                 {
                     continue;
                 }
-                string text;
+                string candidate;
                 // On .NET Framework, Path.Combine throws for paths with invalid characters; such
                 // an entry is skipped rather than ending the search.
                 try
                 {
-                    text = Path.Combine(global, "SylanoCustomZombieSettings.json");
+                    candidate = Path.Combine(directory, "SylanoCustomZombieSettings.json");
                 }
                 catch
                 {
                     continue;
                 }
-                if (!string.IsNullOrEmpty(text) && File.Exists(text))
+                if (!string.IsNullOrEmpty(candidate) && File.Exists(candidate))
                 {
-                    return text;
+                    return candidate;
                 }
             }
             return string.Empty;
@@ -87,33 +87,33 @@ namespace GarroRel
                 {
                     // The default JSON dictionary format is used here because no section of this
                     // contract holds a dictionary.
-                    DataContractJsonSerializer dataContractJsonSerializer = new DataContractJsonSerializer(typeof(SylanoCustomZombieSettings));
-                    SylanoCustomZombieSettings sylanoCustomZombieSettings = dataContractJsonSerializer.ReadObject(stream) as SylanoCustomZombieSettings;
-                    if (sylanoCustomZombieSettings == null)
+                    DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(SylanoCustomZombieSettings));
+                    SylanoCustomZombieSettings settings = serializer.ReadObject(stream) as SylanoCustomZombieSettings;
+                    if (settings == null)
                     {
                         return new SylanoCustomZombieSettings();
                     }
-                    if (sylanoCustomZombieSettings.Spawner == null)
+                    if (settings.Spawner == null)
                     {
-                        sylanoCustomZombieSettings.Spawner = new SpawnerSettings();
+                        settings.Spawner = new SpawnerSettings();
                     }
-                    if (sylanoCustomZombieSettings.FollowerAI == null)
+                    if (settings.FollowerAI == null)
                     {
-                        sylanoCustomZombieSettings.FollowerAI = new FollowerAISettings();
+                        settings.FollowerAI = new FollowerAISettings();
                     }
-                    if (sylanoCustomZombieSettings.HeatmapEvents == null)
+                    if (settings.HeatmapEvents == null)
                     {
-                        sylanoCustomZombieSettings.HeatmapEvents = new HeatmapSettings();
+                        settings.HeatmapEvents = new HeatmapSettings();
                     }
-                    if (sylanoCustomZombieSettings.StormEvents == null)
+                    if (settings.StormEvents == null)
                     {
-                        sylanoCustomZombieSettings.StormEvents = new StormSettings();
+                        settings.StormEvents = new StormSettings();
                     }
-                    if (sylanoCustomZombieSettings.Compat == null)
+                    if (settings.Compat == null)
                     {
-                        sylanoCustomZombieSettings.Compat = new CompatSettings();
+                        settings.Compat = new CompatSettings();
                     }
-                    return sylanoCustomZombieSettings;
+                    return settings;
                 }
             }
             catch
@@ -290,15 +290,14 @@ namespace GarroRel
         /// </summary>
         public static string Format(string key, string fallback, params string[] tokenPairs)
         {
-            string text = Get(key, fallback);
+            string formatted = Get(key, fallback);
             // With fewer than two entries there is no complete pair, so the text is returned as
             // is.
             if (tokenPairs == null || tokenPairs.Length < 2)
             {
-                return text;
+                return formatted;
             }
 
-            string formatted = text;
             // Stepping by two while i + 1 is in range drops an odd trailing name without an error.
             for (int i = 0; i + 1 < tokenPairs.Length; i += 2)
             {
