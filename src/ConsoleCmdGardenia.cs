@@ -10,7 +10,6 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using GarroRel;
 
 namespace GarroRel
 {
@@ -1528,7 +1527,7 @@ namespace GarroRel
 
                 // On this path the invoked command prints its own output; this method prints
                 // nothing after the call.
-                forceExec.Invoke(forceCmd, new object[] { forceParams, (object)senderInfo });
+                forceExec.Invoke(forceCmd, new object[] { forceParams, senderInfo });
             }
             catch (Exception ex)
             {
@@ -2250,8 +2249,7 @@ namespace GarroRel
         /// </summary>
         private static void CmdKillWild()
         {
-            string result = SpawnDebugPatcher.PublicKillWildernessZombies();
-            Out(result);
+            Out(SpawnDebugPatcher.PublicKillWildernessZombies());
         }
 
         /// <summary>

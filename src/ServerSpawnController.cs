@@ -8,7 +8,6 @@
  * Other pickers pool entries from all blocks by absolute tier instead. Log lines go through the
  * shared static Logger delegate.
  */
-using GarroRel;
 using HarmonyLib;
 using System;
 using System.Collections;
