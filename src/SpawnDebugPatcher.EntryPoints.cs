@@ -437,7 +437,7 @@ namespace GarroRel
         private static readonly Dictionary<int, float> _playerHeatBuffLastApplyTime = new Dictionary<int, float>();
         private static readonly Dictionary<int, float> _playerNewbieProtectionBuffLastApplyTime = new Dictionary<int, float>();
 
-        private static readonly Dictionary<string, (bool isActive, float intensity)> _stormCache
+        private static readonly Dictionary<string, (bool isActive, float expiry)> _stormCache
             = new Dictionary<string, (bool, float)>(StringComparer.OrdinalIgnoreCase);
 
         private static readonly HashSet<string> _stormEscalationAppliedBiomes

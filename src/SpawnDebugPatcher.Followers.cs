@@ -97,9 +97,8 @@ namespace GarroRel
             // 0x00000001FFFFFFFF.
             long cellKey = ((long)cx << 32) | (uint)cz;
             float now = Time.realtimeSinceStartup;
-            (int, float) cached;
-            if (_cellZombieCountCache.TryGetValue(cellKey, out cached) && now < cached.Item2)
-                return cached.Item1;
+            if (_cellZombieCountCache.TryGetValue(cellKey, out var cached) && now < cached.expiry)
+                return cached.count;
 
             try
             {

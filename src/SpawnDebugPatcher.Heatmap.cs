@@ -96,10 +96,10 @@ namespace GarroRel
             else if (gs <= 21999)
             { max = 19; min = 1; }
             else
-            { max = RecentQuestClassIdsMax; min = 0; }
+            { max = 20; min = 0; }
 
             // rng.Next excludes its upper bound, hence min + 1; the top band has min 0 and so adds
-            // no randomness to RecentQuestClassIdsMax.
+            // no randomness to its max of 20.
             int randBonus = min > 0 ? rng.Next(-min, min + 1) : 0;
             int baseCount = max + randBonus;
             // Math.Round with no mode uses banker's rounding: a scaled 7.5 becomes 8, but 6.5
@@ -515,8 +515,7 @@ namespace GarroRel
 
                     // The player is re-resolved through the world by id to get a live EntityAlive
                     // and its current position.
-                    object entObj = world.GetEntity(pid);
-                    EntityAlive pa = entObj is EntityAlive a ? a : null;
+                    EntityAlive pa = world.GetEntity(pid) as EntityAlive;
                     if (pa == null) continue;
 
                     // The distance is horizontal only: both y values are zeroed. Example: a player
@@ -554,8 +553,7 @@ namespace GarroRel
                     if (p == null) continue;
                     if (!TryGetEntityId(p, out int pid)) continue;
 
-                    Entity ent = world.GetEntity(pid);
-                    EntityAlive pa = ent is EntityAlive a ? a : null;
+                    EntityAlive pa = world.GetEntity(pid) as EntityAlive;
                     if (pa == null) continue;
 
                     UnityEngine.Vector3 pos2d = new UnityEngine.Vector3(pa.position.x, 0f, pa.position.z);
@@ -623,8 +621,7 @@ namespace GarroRel
                     var deadLeaders = new List<int>();
                     foreach (int leaderId in ActiveLeaderGroups.Keys)
                     {
-                        Entity ent = world.GetEntity(leaderId);
-                        EntityAlive leader = ent is EntityAlive a ? a : null;
+                        EntityAlive leader = world.GetEntity(leaderId) as EntityAlive;
                         // A leader id that no longer resolves to an EntityAlive counts as gone,
                         // just like a dead leader.
                         if (leader == null || leader.IsDead()) deadLeaders.Add(leaderId);
@@ -670,16 +667,15 @@ namespace GarroRel
                 {
                     EntityPlayer player = players[i];
                     if (player == null) continue;
-                    if (!TryGetEntityId(player, out int pid2)) continue;
+                    if (!TryGetEntityId(player, out int pid)) continue;
 
-                    Entity entObj2 = world.GetEntity(pid2);
-                    EntityAlive pa = entObj2 is EntityAlive a2 ? a2 : null;
+                    EntityAlive pa = world.GetEntity(pid) as EntityAlive;
                     if (pa == null || pa.IsDead()) continue;
 
                     // The newbie buff is handled before the heat buff. Each call catches its own
                     // errors, so one failing doesn't stop the other.
-                    ApplyNewbieProtectionBuff(pa, pid2);
-                    ApplyHeatmapThreatBuff(pa, pid2);
+                    ApplyNewbieProtectionBuff(pa, pid);
+                    ApplyHeatmapThreatBuff(pa, pid);
                 }
             }
             catch { }
@@ -836,7 +832,7 @@ namespace GarroRel
                 if (targetKey == 0 && !_playerHeatBuffKey.ContainsKey(entityId))
                 {
                     // Clear any leftover heat buffs once while the player has no recorded key.
-                    for (int l = 1; l <= 5; l++)
+                    for (int l = 1; l <= MaxHazardLevel; l++)
                     {
                         for (int tClear = 5; tClear <= 15; tClear++)
                         {
@@ -886,20 +882,20 @@ namespace GarroRel
 
                 // Maps the key to a buff name: positive keys to a tiered name, -1 to the L0 buff,
                 // -2 to the safe-zone buff.
-                string buff15m = targetKey > 0
+                string targetBuff = targetKey > 0
                     ? GetHeatBuffName(targetKey / 100, targetKey % 100)
                     : (targetKey == -1 ? "buffGARDENIAHeatL0" : "buffGARDENIASafeZone");
-                float now15 = Time.realtimeSinceStartup;
+                float now = Time.realtimeSinceStartup;
                 // Re-apply when (a) enough time has elapsed since the last apply, or
                 // (b) the buff has vanished for any reason.
-                if (!_playerHeatBuffLastApplyTime.TryGetValue(entityId, out float last15)
-                    || now15 - last15 >= HeatBuffRefreshIntervalSeconds
-                    || !player.Buffs.HasBuff(buff15m))
+                if (!_playerHeatBuffLastApplyTime.TryGetValue(entityId, out float lastApply)
+                    || now - lastApply >= HeatBuffRefreshIntervalSeconds
+                    || !player.Buffs.HasBuff(targetBuff))
                 {
                     // Uses the same 8 s / missing-buff rule and HeatBuffAppliedDurationSeconds as
                     // the newbie buff.
-                    player.Buffs.AddBuff(buff15m, HeatBuffAppliedDurationSeconds, true, false, -1f);
-                    _playerHeatBuffLastApplyTime[entityId] = now15;
+                    player.Buffs.AddBuff(targetBuff, HeatBuffAppliedDurationSeconds, true, false, -1f);
+                    _playerHeatBuffLastApplyTime[entityId] = now;
                 }
             }
             catch { }
@@ -934,13 +930,13 @@ namespace GarroRel
                 // Each cache entry holds (result, expiry time) on the realtimeSinceStartup clock.
                 float now = UnityEngine.Time.realtimeSinceStartup;
                 // A cached result is used only while now is strictly before its expiry.
-                if (_stormCache.TryGetValue(cacheKey, out System.ValueTuple<bool, float> cached) && now < cached.Item2)
-                    return cached.Item1;
+                if (_stormCache.TryGetValue(cacheKey, out var cached) && now < cached.expiry)
+                    return cached.isActive;
 
                 // The result probed at this position is reused for every position in the same
                 // biome until the entry expires.
                 bool result = DetectStormInternal(pos);
-                _stormCache[cacheKey] = new System.ValueTuple<bool, float>(result, now + StormCacheTtl);
+                _stormCache[cacheKey] = (result, now + StormCacheTtl);
                 return result;
             }
             catch { return false; }

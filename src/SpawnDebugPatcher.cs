@@ -645,11 +645,10 @@ namespace GarroRel
             // InitializeModContext's settings-folder fallback.
             _loadedSettingsPath = SylanoCustomZombieSettings.FindSettingsPath(candidateDirs);
             Settings = SylanoCustomZombieSettings.LoadOrDefault(candidateDirs);
-            string sp = _loadedSettingsPath;
             // The log checks that the file exists, not that LoadOrDefault actually read it.
             LogPink("[GARDENIA-SpawnDebug] ⚙ Settings: " +
-                    ((!string.IsNullOrEmpty(sp) && File.Exists(sp))
-                        ? "loaded from " + sp
+                    ((!string.IsNullOrEmpty(_loadedSettingsPath) && File.Exists(_loadedSettingsPath))
+                        ? "loaded from " + _loadedSettingsPath
                         : "using defaults (no SylanoCustomZombieSettings.json found)"));
         }
 
