@@ -29,7 +29,7 @@ namespace GarroRel
             // Dead or null entities get no bonus, and neither do entities that are not EntityEnemy
             // or that are flagged isEntityRemote.
             if (spawnedEntity == null || spawnedEntity.IsDead()) return;
-            if ((spawnedEntity as EntityEnemy) == null || spawnedEntity.isEntityRemote) return;
+            if (!(spawnedEntity is EntityEnemy) || spawnedEntity.isEntityRemote) return;
             if (!PublicIsCurrentSpawnContextEligibleForAiEvent(100)) return;
 
             // A multiplier of exactly 1.0 or lower means no bonus is active.
@@ -186,10 +186,10 @@ namespace GarroRel
                 {
                     // Bridge: if the LowGS controller is loaded, use its cached config
                     // so that spawning at low-GS still gets biome-aware tier routing.
-                    ServerSpawnController lowGasController;
-                    if (TryGetControllerLowGs(out lowGasController))
+                    ServerSpawnController lowGsController;
+                    if (TryGetControllerLowGs(out lowGsController))
                     {
-                        controller = lowGasController;
+                        controller = lowGsController;
                         suppressCustomSpawnForLowGS = false; // let normal GARDENIA path run with LowGS config
                     }
                 }
@@ -375,12 +375,12 @@ namespace GarroRel
                                 // low-GS is the fallback. Example: tier 6 tries main, and if that
                                 // fails with low-GS loaded, the reason becomes "lowgs-fallback". A
                                 // first-try success on main leaves qReason as "quest-pending".
-                                bool todLowGs = false;
+                                bool triedLowGs = false;
                                 if (pq_tier <= 4 && TryGetControllerLowGs(out ServerSpawnController qLow))
                                 {
                                     ok = qLow.TrySelectQuestTier(pq_tier, normalizedBiome, isNightChallenge,
                                                                   SharedRandom, out candidate);
-                                    todLowGs = true;
+                                    triedLowGs = true;
                                     if (ok) qReason = "lowgs-direct";
                                 }
                                 else
@@ -390,13 +390,13 @@ namespace GarroRel
                                 }
                                 if (!ok)
                                 {
-                                    if (!todLowGs && TryGetControllerLowGs(out ServerSpawnController qLow2))
+                                    if (!triedLowGs && TryGetControllerLowGs(out ServerSpawnController qLow2))
                                     {
                                         ok = qLow2.TrySelectQuestTier(pq_tier, normalizedBiome, isNightChallenge,
                                                                        SharedRandom, out candidate);
                                         if (ok) qReason = "lowgs-fallback";
                                     }
-                                    else if (todLowGs)
+                                    else if (triedLowGs)
                                     {
                                         ok = controller.TrySelectQuestTier(pq_tier, normalizedBiome, isNightChallenge,
                                                                             SharedRandom, out candidate);
@@ -764,14 +764,14 @@ namespace GarroRel
                                                 boostedTier, normalizedBiome, SharedRandom, out boostedCandidate);
                                         if (!string.IsNullOrWhiteSpace(boostedCandidate))
                                         {
-                                            int bosId = ResolveEntityClassId(boostedCandidate);
-                                            if (bosId != 0)
+                                            int bossId = ResolveEntityClassId(boostedCandidate);
+                                            if (bossId != 0)
                                             {
                                                 LogPink("[GARDENIA-SpawnDebug][STORM] tier " + curTier + "→" + boostedTier +
                                                         " " + entityClass + "→" + boostedCandidate +
                                                         " gs=" + gameStage + " biome=" + normalizedBiome);
                                                 entityClass = boostedCandidate;
-                                                leaderId    = bosId;
+                                                leaderId    = bossId;
                                                 isBossEntity = controller.IsBossEntityClass(gameStage, entityClass);
                                             }
                                             else
@@ -1049,11 +1049,11 @@ namespace GarroRel
                 if (TryGetSpawnContextPlayerId(out personalId))
                 {
                     int partyAvg;
-                    int pn;
-                    int pt;
-                    if (TryGetPartyAverageGameStageByPlayerId(personalId, out partyAvg, out pn, out pt))
+                    int partyId;
+                    int memberCount;
+                    if (TryGetPartyAverageGameStageByPlayerId(personalId, out partyAvg, out partyId, out memberCount))
                     {
-                        source = "owner-partyavg:" + pn + ":" + pt;
+                        source = "owner-partyavg:" + partyId + ":" + memberCount;
                         return partyAvg;
                     }
                     if (TryGetPlayerGameStageById(personalId, out int personalGs))
@@ -1065,13 +1065,13 @@ namespace GarroRel
                 if (TryGetSpawnContextPosition(out posLocal) &&
                     TryGetNearestPlayerGameStage(posLocal, out gs, out pid))
                 {
-                    int avg;
-                    int n;
-                    int t;
-                    if (TryGetPartyAverageGameStageByPlayerId(pid, out avg, out n, out t))
+                    int partyAvg;
+                    int partyId;
+                    int memberCount;
+                    if (TryGetPartyAverageGameStageByPlayerId(pid, out partyAvg, out partyId, out memberCount))
                     {
-                        source = "nearest-partyavg:" + n + ":" + t;
-                        return avg;
+                        source = "nearest-partyavg:" + partyId + ":" + memberCount;
+                        return partyAvg;
                     }
                     source = "nearest:" + pid;
                     return gs;

@@ -142,8 +142,8 @@ namespace GarroRel
                     // Attached as a postfix, so the entity passed to SpawnEntityInWorld has
                     // already been through the original method when SpawnEntityInWorldPostfix
                     // inspects it.
-                    var prefix = new HarmonyMethod(typeof(SpawnDebugPatcher).GetMethod(nameof(SpawnEntityInWorldPostfix), BindingFlags.Public | BindingFlags.Static));
-                    harmony.Patch(spawnMethod, postfix: prefix);
+                    var postfix = new HarmonyMethod(typeof(SpawnDebugPatcher).GetMethod(nameof(SpawnEntityInWorldPostfix), BindingFlags.Public | BindingFlags.Static));
+                    harmony.Patch(spawnMethod, postfix: postfix);
                     LogPink("[GARDENIA-SpawnDebug] Postfix patched: World.SpawnEntityInWorld");
                 }
             }
@@ -455,7 +455,7 @@ namespace GarroRel
             // The delay is at least one second and measured in wall-clock UTC from StartupUtc; a
             // configured 0 or negative value waits 1 second.
             float delay = Math.Max(1f, compat.DeferredRetryDelaySeconds);
-            if ((float)(DateTime.UtcNow - StartupUtc).TotalSeconds < delay)
+            if ((DateTime.UtcNow - StartupUtc).TotalSeconds < delay)
             {
                 return;
             }
@@ -1010,8 +1010,7 @@ namespace GarroRel
                 return;
             }
 
-            var controller = default(ServerSpawnController);
-            if (!TryGetController(out controller))
+            if (!TryGetController(out ServerSpawnController controller))
             {
                 return;
             }
