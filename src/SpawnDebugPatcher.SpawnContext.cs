@@ -771,7 +771,7 @@ namespace GarroRel
                     // This is set before the quest loop, so the journal dumps above appear only
                     // for the first journal that reaches this point.
                     _questDiagDone = true;
-                    int highestTier = -1;
+                    int matchedTier = -1;
                     // questCount counts every non-null entry seen, including skipped ones, and is
                     // used only in the no-match log.
                     int questCount = 0;
@@ -962,17 +962,17 @@ namespace GarroRel
                         // match in collection order.
                         if (withinPoi)
                         {
-                            highestTier = parsed;
+                            matchedTier = parsed;
                             break;
                         }
                     }
 
                     // Stops scanning further collections once a tier has been set.
-                    if (highestTier >= 0) break;
+                    if (matchedTier >= 0) break;
                     }
 
                     EntityAlive candidateAlive;
-                    if (highestTier < 0)
+                    if (matchedTier < 0)
                     {
                         // Interlocked.Increment keeps the counter exact under concurrent calls.
                         // The message is logged on the 1st no-match and then every 30th, for
@@ -987,8 +987,8 @@ namespace GarroRel
                     // that player's tier is returned directly.
                     if (!hasSpawnPos || players.Count == 1)
                     {
-                        LogPink("[GARDENIA-Quest] fallback-scan: eid=" + candidatePlayerId + " → tier=" + highestTier);
-                        tier = highestTier;
+                        LogPink("[GARDENIA-Quest] fallback-scan: eid=" + candidatePlayerId + " → tier=" + matchedTier);
+                        tier = matchedTier;
                         return true;
                     }
 
@@ -1003,7 +1003,7 @@ namespace GarroRel
                     if (candidateDist < bestMatchDistSq)
                     {
                         bestMatchDistSq = candidateDist;
-                        bestMatchTier = highestTier;
+                        bestMatchTier = matchedTier;
                         bestMatchEntity = candidateAlive;
                     }
                 }
