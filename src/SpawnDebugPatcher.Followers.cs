@@ -236,7 +236,7 @@ namespace GarroRel
                 return 0.0;
             }
 
-            double chancePercent = ((double)(gameStage - 600) / 5000.0) * 1.0;
+            double chancePercent = (gameStage - 600) / 5000.0;
             if (chancePercent < 0.0)
             {
                 chancePercent = 0.0;
@@ -540,7 +540,6 @@ namespace GarroRel
             for (int attempt = 0; attempt < 4; attempt++)
             {
                 Vector3 candidate = GetFollowerSpawnPositionNearLeader(leaderPos, followerIndex, attempt);
-                string _;
                 if (TrySpawnEntityByClassIdAtPosition(classId, candidate, out _))
                 {
                     spawnedPos = candidate;
@@ -759,7 +758,7 @@ namespace GarroRel
                 }
                 // Every int parameter receives classId, whatever its purpose in the target
                 // overload.
-                if (t == typeof(int) || t == typeof(int))
+                if (t == typeof(int))
                 {
                     args[i] = classId;
                     continue;
@@ -826,10 +825,10 @@ namespace GarroRel
                 return null;
             }
 
-            ConstructorInfo c3 = vector3iType.GetConstructor(new[] { typeof(int), typeof(int), typeof(int) });
-            if (c3 != null)
+            ConstructorInfo ctor = vector3iType.GetConstructor(new[] { typeof(int), typeof(int), typeof(int) });
+            if (ctor != null)
             {
-                return c3.Invoke(new object[] { (int)position.x, (int)position.y, (int)position.z });
+                return ctor.Invoke(new object[] { (int)position.x, (int)position.y, (int)position.z });
             }
 
             try
@@ -916,7 +915,7 @@ namespace GarroRel
             LastLogByMethod[key] = now;
 
             // Prune stale entries after every N logs to prevent unbounded dictionary growth
-            _throttledLogCallCount = _throttledLogCallCount + 1;
+            _throttledLogCallCount++;
             if (_throttledLogCallCount >= ThrottledLogPruneInterval)
             {
                 _throttledLogCallCount = 0;
@@ -981,9 +980,9 @@ namespace GarroRel
                 return string.Empty;
             }
 
-            if (arg is string)
+            if (arg is string text)
             {
-                return Truncate((string)arg, 100);
+                return Truncate(text, 100);
             }
 
             Type type = arg.GetType();
@@ -1201,9 +1200,7 @@ namespace GarroRel
             }
             controller = primary;
 
-            int gameStage;
-            string _;
-            gameStage = GetReferenceGameStage(out _);
+            int gameStage = GetReferenceGameStage(out _);
             if (mappedTier <= 4 && gameStage >= 0 && gameStage < primary.GetActivationGameStage())
             {
                 ServerSpawnController lowGs;

@@ -274,9 +274,9 @@ namespace GarroRel
                             f => f.Name + "(" + f.FieldType.Name + ")"));
                         LogPink("[GARDENIA-SpawnDebug][DIAG] EntityClass static fields: " + allFieldNames);
                     }
-                    catch (Exception ex4)
+                    catch (Exception ex)
                     {
-                        LogPink("[GARDENIA-SpawnDebug][DIAG] field probe failed: " + ex4.Message);
+                        LogPink("[GARDENIA-SpawnDebug][DIAG] field probe failed: " + ex.Message);
                     }
 
                 }
@@ -423,7 +423,7 @@ namespace GarroRel
 
             try
             {
-                string[] all = Directory.GetFiles(modRoot, "SylanoCustomZombieSpawnRulesLowGS.json", SearchOption.AllDirectories).ToArray();
+                string[] all = Directory.GetFiles(modRoot, "SylanoCustomZombieSpawnRulesLowGS.json", SearchOption.AllDirectories);
                 if (all != null && all.Length > 0)
                 {
                     string best = all
@@ -494,8 +494,8 @@ namespace GarroRel
                                     // Probe a few names to see what IS registered
                                     foreach (string probe in new[] { "bossGARDENIADumdum", "GARDENIADumdumMinion", "zombieArlene", "zombieSpider" })
                                     {
-                                        int pid = EntityClass.GetId(probe);
-                                        LogPink("[GARDENIA-SpawnDebug][DIAG] GetId('" + probe + "')=" + pid);
+                                        int probeId = EntityClass.GetId(probe);
+                                        LogPink("[GARDENIA-SpawnDebug][DIAG] GetId('" + probe + "')=" + probeId);
                                     }
                                 }
                                 catch (Exception diagEx)
