@@ -77,11 +77,11 @@ namespace GarroRel
                     return false;
                 // The outputs are assigned only after the id resolves, so a failed resolution
                 // never leaves entityClass set while classId is 0.
-                int rc = ResolveEntityClassId(ec);
-                if (rc == 0)
+                int id = ResolveEntityClassId(ec);
+                if (id == 0)
                     return false;
                 entityClass = ec;
-                classId = rc;
+                classId = id;
                 return true;
             }
             catch { }
